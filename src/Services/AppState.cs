@@ -20,6 +20,7 @@ public sealed class AppState
     public string? CarLine { get; set; }
     public string? CardHolderName { get; set; }
     public string? PhoneHint { get; set; }
+    public string? ApplicationId { get; set; }
 
     public bool OtpRequired { get; set; } = true;
     public bool CarVerified { get; set; }
@@ -70,6 +71,7 @@ public sealed class AppState
         CarLine = null;
         CardHolderName = null;
         PhoneHint = null;
+        ApplicationId = null;
         CarVerified = RfidVerified = PhoneVerified = false;
         UploadedDocuments.Clear();
     }

@@ -2,13 +2,6 @@ using SkiaSharp;
 
 namespace TaxiDriverApp.Services;
 
-public sealed record PreparedPhoto(
-    byte[] Jpeg,
-    int Width,
-    int Height,
-    double Sharpness,
-    long SourceBytes);
-
 public static class PhotoPreparer
 {
     public const int MaxDimension = 1600;

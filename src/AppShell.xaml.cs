@@ -1,0 +1,9 @@
+namespace TaxiDriverApp;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}

@@ -75,12 +75,22 @@ public sealed class Phone : IDisposable
             ? "modal " + modal.GetType().Name
             : _shell.CurrentState?.Location.OriginalString ?? "");
 
+    /// <summary>The app's services, as MauiProgram built them.</summary>
+    public IServiceProvider Services => _context.Services;
+
     /// <summary>Runs one command, waits for the screen to settle and prints it.</summary>
     public string Run(string command)
     {
+        Do(command);
+        return Print();
+    }
+
+    /// <summary>Runs one command without waiting for what follows from it.</summary>
+    public void Do(string command)
+    {
         var parts = command.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0)
-            return "";
+            return;
         var arg = parts.Length > 1 ? parts[1] : "";
         var rest = parts.Length > 2 ? parts[2] : "";
         switch (parts[0])
@@ -112,7 +122,6 @@ public sealed class Phone : IDisposable
                 Say($"unknown command: {parts[0]} (type, done, tap, back, nfc, alert, wait, screen, quit)");
                 break;
         }
-        return Print();
     }
 
     /// <summary>Waits until the screen shows the text; the screen, or an exception that holds it.</summary>
@@ -268,7 +277,8 @@ public sealed class Phone : IDisposable
         }
     }
 
-    /// <summary>Prints the screen once it has held still for a moment (or after 10 s).</summary>
+    /// <summary>Prints the screen once it has held still for a moment and shows no busy sign (or
+    /// after 10 s), so that the next command meets what the person would see.</summary>
     private string Print()
     {
         lock (_printing)
@@ -276,7 +286,9 @@ public sealed class Phone : IDisposable
             var screen = Screen();
             var still = DateTime.UtcNow;
             var until = DateTime.UtcNow.AddSeconds(10);
-            while (DateTime.UtcNow - still < TimeSpan.FromMilliseconds(500) && DateTime.UtcNow < until)
+            while ((DateTime.UtcNow - still < TimeSpan.FromMilliseconds(500)
+                    || screen.Contains("[busy]") || screen.Contains(Strings.PleaseWait))
+                   && DateTime.UtcNow < until)
             {
                 Thread.Sleep(50);
                 var now = Screen();

@@ -12,5 +12,6 @@ var home = Environment.GetEnvironmentVariable("PHONE_HOME") is { Length: > 0 } p
     ? path
     : Path.Combine(Path.GetTempPath(), "taxi-phone");
 using var phone = new Phone(home, Console.Out);
+phone.Run("screen");
 while (Console.ReadLine() is { } line && line.Trim() != "quit")
     phone.Run(line);

@@ -17,7 +17,7 @@ public static class RegistrationServer
     /// <summary>Settings: ApiKey, OtpRequired, UpdateVersion, ApkSize, Taxis (the data file).</summary>
     public static WebApplication Build(string[] args)
     {
-        var builder = WebApplication.CreateSlimBuilder(args);
+        var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls("http://127.0.0.1:5080");
         // Request logs would bury the SMS lines; the start-up lines stay.

@@ -32,25 +32,39 @@ public static class Device
 
         private void Save(Dictionary<string, string> values) => File.WriteAllText(path, JsonSerializer.Serialize(values));
 
-        public Task<string?> GetAsync(string key) => Task.FromResult(Load().GetValueOrDefault(key));
+        public Task<string?> GetAsync(string key)
+        {
+            lock (this)
+                return Task.FromResult(Load().GetValueOrDefault(key));
+        }
 
         public Task SetAsync(string key, string value)
         {
-            var values = Load();
-            values[key] = value;
-            Save(values);
+            lock (this)
+            {
+                var values = Load();
+                values[key] = value;
+                Save(values);
+            }
             return Task.CompletedTask;
         }
 
         public bool Remove(string key)
         {
-            var values = Load();
-            var removed = values.Remove(key);
-            Save(values);
-            return removed;
+            lock (this)
+            {
+                var values = Load();
+                var removed = values.Remove(key);
+                Save(values);
+                return removed;
+            }
         }
 
-        public void RemoveAll() => Save([]);
+        public void RemoveAll()
+        {
+            lock (this)
+                Save([]);
+        }
     }
 
     private sealed class PhoneAppInfo : IAppInfo

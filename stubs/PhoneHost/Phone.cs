@@ -142,8 +142,8 @@ public sealed class Phone : IDisposable
     /// <summary>The route, then the page's visible content in order, then any alert.</summary>
     public string Screen() => Ui.Invoke(() =>
     {
+        var page = Current();
         var text = new StringBuilder($"== {Route}\n");
-        var page = _shell.Navigation.ModalStack.LastOrDefault() ?? _shell.CurrentPage;
         if (page is not null)
         {
             var unnamed = 0;
@@ -175,6 +175,14 @@ public sealed class Phone : IDisposable
             return;
         var page = content.GetOrCreateContent();
         page.Handler ??= new PhoneHandler(_context);
+    }
+
+    /// <summary>The page on the screen: the top modal page, else the shell's, created if the
+    /// navigation that shows it is still under way.</summary>
+    private Page? Current()
+    {
+        ShowCurrentPage();
+        return _shell.Navigation.ModalStack.LastOrDefault() ?? _shell.CurrentPage;
     }
 
     private Task<bool> ShowAlert(Page page, AlertArguments args)
@@ -219,7 +227,8 @@ public sealed class Phone : IDisposable
     /// <summary>A named element of the current page (its x:Name), or an unnamed button by its number.</summary>
     private T? Find<T>(string name) where T : VisualElement
     {
-        var page = _shell.Navigation.ModalStack.LastOrDefault() ?? _shell.CurrentPage;
+        if (Current() is not { } page)
+            return null;
         var names = NamesOf(page);
         var found = names.FirstOrDefault(n => n.Value == name).Key as T;
         if (found is null && int.TryParse(name, out var number))

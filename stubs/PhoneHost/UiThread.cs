@@ -24,9 +24,16 @@ public sealed class UiThread : IDispatcher, IDispatcherProvider, IDisposable
 
     public bool Dispatch(Action action)
     {
-        if (!_queue.IsAddingCompleted)
+        try
+        {
             _queue.Add(action);
-        return true;
+            return true;
+        }
+        catch (InvalidOperationException)
+        {
+            // The phone was switched off: late timers and replies find no UI thread.
+            return false;
+        }
     }
 
     public bool DispatchDelayed(TimeSpan delay, Action action)

@@ -78,10 +78,11 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task AnUnreachableUpdateServerMeansNoUpdate()
+    public async Task AnEqualVersionOrNoUpdateServerMeansNoUpdate()
     {
-        using var rig = new Rig("--UpdateVersion=2.0.0");
+        using var rig = new Rig("--UpdateVersion=1.0.0");
         PhoneHost.Device.Install(rig.Home, _ => { });
+        Assert.Null(await new UpdateService().CheckAsync());
         rig.StopServer();
         Assert.Null(await new UpdateService().CheckAsync());
     }

@@ -143,6 +143,9 @@ public class RegistrationTests
         Walk.Upload(rig, 6);
         phone = rig.Start();
         Assert.Contains("[button SubmitButton: ناردن بۆ پێداچوونەوە (disabled)]", phone.WaitFor("6 لە 7"));
+        // This phone has no camera: the page says so instead of taking a photo.
+        phone.Do("tap 7");
+        phone.WaitFor(Strings.CameraDenied);
         Walk.Upload(rig, 7);
         phone = rig.Start();
         phone.WaitFor("7 لە 7");

@@ -18,7 +18,10 @@ public static class PhotoPreparer
         await photo.CopyToAsync(buffer, ct);
         var sourceBytes = buffer.Length;
 
-        using var source = SKBitmap.Decode(buffer.ToArray());
+        // Decoding from the stream gives null for bytes that are no image; the byte-array overload
+        // throws instead.
+        buffer.Position = 0;
+        using var source = SKBitmap.Decode(buffer);
         if (source is null || source.Width == 0 || source.Height == 0)
             return null;
 

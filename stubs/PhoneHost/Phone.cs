@@ -108,7 +108,7 @@ public sealed class Phone : IDisposable
                 Ui.Invoke(() => { if (!_shell.SendBackButtonPressed()) Say("back: the app leaves the screen"); });
                 break;
             case "nfc":
-                Ui.Invoke(() => Nfc_(arg));
+                Ui.Invoke(() => NfcCommand(arg));
                 break;
             case "alert":
                 Ui.Invoke(() => Answer(arg == "yes"));
@@ -203,7 +203,7 @@ public sealed class Phone : IDisposable
         alert.Answer.SetResult(yes);
     }
 
-    private void Nfc_(string arg)
+    private void NfcCommand(string arg)
     {
         switch (arg)
         {

@@ -24,10 +24,29 @@ public partial class StartupPage : ContentPage
         RetryButton.Text = "دووبارە هەوڵبدەرەوە";
     }
 
+    /// <summary>
+    /// Set while a start runs from OnAppearing; closing the update screen makes this page appear
+    /// again, and that must not start a second check, download and install.
+    /// </summary>
+    private bool _starting;
+
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await StartAsync();
+        if (_starting)
+        {
+            return;
+        }
+
+        _starting = true;
+        try
+        {
+            await StartAsync();
+        }
+        finally
+        {
+            _starting = false;
+        }
     }
 
     /// <summary>

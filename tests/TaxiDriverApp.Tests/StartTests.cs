@@ -57,6 +57,11 @@ public class StartTests
         using var rig = new Rig("--UpdateVersion=9.0.0", "--ApkSize=300000");
         var phone = rig.Start();
         phone.At("//car");
-        Assert.Contains(phone.Log, line => line.Contains("TaxiDriver.apk (300000 bytes, application/vnd.android.package-archive)"));
+        // Closing the update screen lets the start page appear again; that must not start a
+        // second download and install.
+        phone.Run("wait 1");
+        Assert.Single(phone.Log, line => line.Contains("installer"));
+        Assert.Contains("TaxiDriver.apk (300000 bytes, application/vnd.android.package-archive)", phone.Log.Single());
+        Assert.Equal("//car", phone.Route);
     }
 }

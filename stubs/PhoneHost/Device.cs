@@ -1,4 +1,4 @@
-// Stand-ins for what the phone's OS gives the app: secure storage, app info, files, camera,
+// Stand-ins for what the phone's OS gives the app: secure storage, app info, files,
 // installer, haptics, NFC, and the platform handlers that join MAUI's elements to the screen.
 using System.Reflection;
 using System.Text.Json;
@@ -9,16 +9,19 @@ namespace PhoneHost;
 
 public static class Device
 {
-    /// <summary>Hands the stand-ins to MAUI Essentials through the setters a platform uses.</summary>
-    public static void Install(string home, Action<string> say)
+    /// <summary>Hands the stand-ins to MAUI Essentials through the setters a platform uses; gives
+    /// back the camera, for the person's <c>photo</c> command.</summary>
+    public static PhoneCamera Install(string home, Action<string> say)
     {
+        var camera = new PhoneCamera(Path.Combine(home, "cache"), say);
         Directory.CreateDirectory(Path.Combine(home, "cache"));
         Set(typeof(SecureStorage), "SetDefault", new FileSecureStorage(Path.Combine(home, "secure-storage.json")));
         Set(typeof(AppInfo), "SetCurrent", new PhoneAppInfo());
         Set(typeof(FileSystem), "SetCurrent", new PhoneFileSystem(home));
-        Set(typeof(MediaPicker), "SetDefault", new NoCamera());
+        Set(typeof(MediaPicker), "SetDefault", camera);
         Set(typeof(Launcher), "SetDefault", new Installer(say));
         Set(typeof(HapticFeedback), "SetDefault", new NoHaptics());
+        return camera;
     }
 
     private static void Set(Type type, string setter, object value) =>
@@ -88,18 +91,6 @@ public static class Device
         public string AppDataDirectory => home;
         public Task<Stream> OpenAppPackageFileAsync(string filename) => throw new FileNotFoundException(filename);
         public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(false);
-    }
-
-    /// <summary>This phone has no camera.</summary>
-    private sealed class NoCamera : IMediaPicker
-    {
-        public bool IsCaptureSupported => false;
-        public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
-        public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
-        public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
-        public Task<FileResult?> PickVideoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
-        public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
-        public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? options = null) => throw new FeatureNotSupportedException();
     }
 
     /// <summary>Stands in for the package installer: says which file it was handed.</summary>

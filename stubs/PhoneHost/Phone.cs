@@ -24,6 +24,7 @@ public sealed class Phone : IDisposable
 
     public UiThread Ui { get; } = new();
     public PhoneNfc Nfc { get; }
+    public PhoneCamera Camera { get; }
 
     /// <summary>What the phone itself said: installer, NFC settings, refused input.</summary>
     public List<string> Log { get; } = [];
@@ -34,7 +35,7 @@ public sealed class Phone : IDisposable
         _out = output;
         Nfc = new PhoneNfc(Say);
         DispatcherProvider.SetCurrent(Ui);
-        Device.Install(home, Say);
+        Camera = Device.Install(home, Say);
         // The app's memory starts empty, as in a new process.
         AppState.Current.Reset();
         AppState.Current.OtpRequired = true;
@@ -110,6 +111,9 @@ public sealed class Phone : IDisposable
             case "nfc":
                 Ui.Invoke(() => NfcCommand(arg));
                 break;
+            case "photo":
+                Camera.Show(command.Trim()["photo".Length..].Trim());
+                break;
             case "alert":
                 Ui.Invoke(() => Answer(arg == "yes"));
                 break;
@@ -119,7 +123,7 @@ public sealed class Phone : IDisposable
             case "screen":
                 break;
             default:
-                Say($"unknown command: {parts[0]} (type, done, tap, back, nfc, alert, wait, screen, quit)");
+                Say($"unknown command: {parts[0]} (type, done, tap, back, nfc, photo, alert, wait, screen, quit)");
                 break;
         }
     }

@@ -5,7 +5,7 @@ namespace TaxiDriverApp.Tests;
 
 public class PhotoPreparerTests
 {
-    private static MemoryStream Png(int width, int height, Func<int, int, SKColor> color)
+    internal static MemoryStream Png(int width, int height, Func<int, int, SKColor> color)
     {
         using var bitmap = new SKBitmap(width, height);
         for (var y = 0; y < height; y++)

@@ -1,3 +1,4 @@
+using PhoneHost;
 using TaxiDriverApp.Services;
 
 namespace TaxiDriverApp.Tests;
@@ -132,25 +133,52 @@ public class RegistrationTests
         phone.WaitFor(Strings.OtpWrong);
     }
 
-    [Fact]
-    public void SubmitNeedsAllSevenDocumentsAndLeadsToTheStatus()
+    /// <summary>The phone at the documents step, with a picture of the given look in front of its camera.</summary>
+    private static Phone AtDocuments(Rig rig, Func<int, int, SkiaSharp.SKColor> look)
     {
-        using var rig = new Rig();
         var phone = rig.Start();
         Walk.ToOtp(phone);
         phone.Do($"type CodeEntry {rig.Sms()}");
         phone.At("//documents");
-        Walk.Upload(rig, 6);
-        phone = rig.Start();
-        Assert.Contains("[button SubmitButton: ناردن بۆ پێداچوونەوە (disabled)]", phone.WaitFor("6 لە 7"));
-        // This phone has no camera: the page says so instead of taking a photo.
+        var file = Path.Combine(rig.Home, "picture.png");
+        using (var png = PhotoPreparerTests.Png(400, 300, look))
+            File.WriteAllBytes(file, png.ToArray());
+        phone.Do($"photo {file}");
+        return phone;
+    }
+
+    [Fact]
+    public void SubmitNeedsAllSevenPhotosAndLeadsToTheStatus()
+    {
+        using var rig = new Rig();
+        var phone = AtDocuments(rig, (x, y) => (x / 4 + y / 4) % 2 == 0 ? SkiaSharp.SKColors.Black : SkiaSharp.SKColors.White);
+        var screen = "";
+        for (var row = 1; row <= 6; row++)
+        {
+            phone.Do($"tap {row}");
+            screen = phone.WaitFor($"{row} لە 7");
+        }
+        Assert.Contains("[button SubmitButton: ناردن بۆ پێداچوونەوە (disabled)]", screen);
         phone.Do("tap 7");
-        phone.WaitFor(Strings.CameraDenied);
-        Walk.Upload(rig, 7);
-        phone = rig.Start();
-        phone.WaitFor("7 لە 7");
+        screen = phone.WaitFor("7 لە 7");
+        Assert.Contains("[progress 100", screen);
+        Assert.Contains("[button SubmitButton: ناردن بۆ پێداچوونەوە]", screen);
+        // The app deletes each captured file once it is sent.
+        Assert.Empty(Directory.GetFiles(Path.Combine(rig.Home, "cache"), "photo-*"));
         phone.Do("tap SubmitButton");
         phone.At("//status");
         phone.WaitFor(Strings.StatusPending);
+    }
+
+    [Fact]
+    public void AFlatPhotoIsMarkedBlurryAndNotSent()
+    {
+        using var rig = new Rig();
+        var phone = AtDocuments(rig, (_, _) => SkiaSharp.SKColors.Gray);
+        phone.Do("tap 1");
+        var screen = phone.WaitFor(Strings.DocBlurry);
+        Assert.Contains(Strings.DocRetakeNeeded, screen);
+        Assert.Contains("0 لە 7", screen);
+        Assert.Contains(DocumentTypes.CarLivePhoto, rig.Get("/office/registrations")[^1]!["missingDocuments"]!.AsArray().Select(d => (string)d!));
     }
 }

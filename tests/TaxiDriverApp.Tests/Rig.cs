@@ -121,17 +121,6 @@ public static class Walk
         phone.At("//otp");
     }
 
-    /// <summary>Uploads documents through the app's own ApiClient: the phone stand-in has no camera.</summary>
-    public static void Upload(Rig rig, int count)
-    {
-        foreach (var docType in DocumentTypes.All.Take(count))
-        {
-            var result = rig.Api.UploadDocumentAsync(rig.RegistrationId, docType, new MemoryStream([1, 2, 3]), DateTime.UtcNow)
-                .GetAwaiter().GetResult();
-            Assert.True(result.IsSuccess, result.Message);
-        }
-    }
-
     /// <summary>A submitted registration, then the app restarted onto the status page.</summary>
     public static Phone Submitted(Rig rig)
     {
@@ -139,7 +128,13 @@ public static class Walk
         ToOtp(phone);
         phone.Do($"type CodeEntry {rig.Sms()}");
         phone.At("//documents");
-        Upload(rig, DocumentTypes.All.Length);
+        // The photos go through the app's own ApiClient: this test does not look at the camera.
+        foreach (var docType in DocumentTypes.All)
+        {
+            var result = rig.Api.UploadDocumentAsync(rig.RegistrationId, docType, new MemoryStream([1, 2, 3]), DateTime.UtcNow)
+                .GetAwaiter().GetResult();
+            Assert.True(result.IsSuccess, result.Message);
+        }
         Assert.True(rig.Api.SubmitAsync(rig.RegistrationId).GetAwaiter().GetResult().IsSuccess);
         phone = rig.Start();
         phone.At("//status");

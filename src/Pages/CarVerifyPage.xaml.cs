@@ -97,14 +97,14 @@ public partial class CarVerifyPage : ContentPage
         CodeEntry.IsEnabled = NumberEntry.IsEnabled = !busy;
     }
 
-    private static void ShowError(Label label, Border frame, string message)
+    internal static void ShowError(Label label, Border frame, string message)
     {
         label.Text = message;
         label.IsVisible = true;
         frame.Stroke = (Color)Application.Current!.Resources["Destructive"];
     }
 
-    private static void HideError(Label label, Border frame)
+    internal static void HideError(Label label, Border frame)
     {
         label.IsVisible = false;
         frame.Stroke = (Color)Application.Current!.Resources["Border"];

@@ -30,9 +30,9 @@ public partial class DetailsPage : ContentPage
     /// <summary>Any edit clears all errors, as on the car step.</summary>
     private void OnAnyTextChanged(object? sender, TextChangedEventArgs e)
     {
-        HideError(ChassisError, ChassisFrame);
-        HideError(SequenceError, SequenceFrame);
-        HideError(PhoneError, PhoneFrame);
+        CarVerifyPage.HideError(ChassisError, ChassisFrame);
+        CarVerifyPage.HideError(SequenceError, SequenceFrame);
+        CarVerifyPage.HideError(PhoneError, PhoneFrame);
         GeneralError.IsVisible = false;
     }
 
@@ -46,13 +46,13 @@ public partial class DetailsPage : ContentPage
         var phone = (PhoneEntry.Text ?? "").Replace(" ", "");
 
         var valid = true;
-        if (chassis.Length == 0) { ShowError(ChassisError, ChassisFrame, "ئەم خانەیە پێویستە."); valid = false; }
-        else if (chassis.Length < 6) { ShowError(ChassisError, ChassisFrame, "ژمارەی لاشە زۆر کورتە."); valid = false; }
-        if (sequence.Length == 0) { ShowError(SequenceError, SequenceFrame, "ئەم خانەیە پێویستە."); valid = false; }
-        if (phone.Length == 0) { ShowError(PhoneError, PhoneFrame, "ئەم خانەیە پێویستە."); valid = false; }
+        if (chassis.Length == 0) { CarVerifyPage.ShowError(ChassisError, ChassisFrame, "ئەم خانەیە پێویستە."); valid = false; }
+        else if (chassis.Length < 6) { CarVerifyPage.ShowError(ChassisError, ChassisFrame, "ژمارەی لاشە زۆر کورتە."); valid = false; }
+        if (sequence.Length == 0) { CarVerifyPage.ShowError(SequenceError, SequenceFrame, "ئەم خانەیە پێویستە."); valid = false; }
+        if (phone.Length == 0) { CarVerifyPage.ShowError(PhoneError, PhoneFrame, "ئەم خانەیە پێویستە."); valid = false; }
         else if (phone.Length != 11 || !phone.StartsWith("07") || !phone.All(char.IsAsciiDigit))
         {
-            ShowError(PhoneError, PhoneFrame, "ژمارەی مۆبایل دروست نییە.");
+            CarVerifyPage.ShowError(PhoneError, PhoneFrame, "ژمارەی مۆبایل دروست نییە.");
             valid = false;
         }
         if (!valid) return;
@@ -86,19 +86,6 @@ public partial class DetailsPage : ContentPage
         SubmitButton.IsEnabled = !busy;
         SubmitButton.Text = busy ? "تکایە چاوەڕێ بکە..." : "دواتر";
         ChassisEntry.IsEnabled = SequenceEntry.IsEnabled = PhoneEntry.IsEnabled = !busy;
-    }
-
-    private static void ShowError(Label label, Border frame, string message)
-    {
-        label.Text = message;
-        label.IsVisible = true;
-        frame.Stroke = (Color)Application.Current!.Resources["Destructive"];
-    }
-
-    private static void HideError(Label label, Border frame)
-    {
-        label.IsVisible = false;
-        frame.Stroke = (Color)Application.Current!.Resources["Border"];
     }
 
     private async void OnBackClicked(object? sender, EventArgs e) => await Routes.GoAsync("//card");

@@ -1,4 +1,5 @@
 using PhoneHost;
+using SkiaSharp;
 using TaxiDriverApp.Services;
 
 namespace TaxiDriverApp.Tests;
@@ -134,7 +135,7 @@ public class RegistrationTests
     }
 
     /// <summary>The phone at the documents step, with a picture of the given look in front of its camera.</summary>
-    private static Phone AtDocuments(Rig rig, Func<int, int, SkiaSharp.SKColor> look)
+    private static Phone AtDocuments(Rig rig, Func<int, int, SKColor> look)
     {
         var phone = rig.Start();
         Walk.ToOtp(phone);
@@ -151,7 +152,7 @@ public class RegistrationTests
     public void SubmitNeedsAllSevenPhotosAndLeadsToTheStatus()
     {
         using var rig = new Rig();
-        var phone = AtDocuments(rig, (x, y) => (x / 4 + y / 4) % 2 == 0 ? SkiaSharp.SKColors.Black : SkiaSharp.SKColors.White);
+        var phone = AtDocuments(rig, (x, y) => (x / 4 + y / 4) % 2 == 0 ? SKColors.Black : SKColors.White);
         var screen = "";
         for (var row = 1; row <= 6; row++)
         {
@@ -174,7 +175,7 @@ public class RegistrationTests
     public void AFlatPhotoIsMarkedBlurryAndNotSent()
     {
         using var rig = new Rig();
-        var phone = AtDocuments(rig, (_, _) => SkiaSharp.SKColors.Gray);
+        var phone = AtDocuments(rig, (_, _) => SKColors.Gray);
         phone.Do("tap 1");
         var screen = phone.WaitFor(Strings.DocBlurry);
         Assert.Contains(Strings.DocRetakeNeeded, screen);

@@ -60,8 +60,8 @@ public class StartTests
         // Closing the update screen lets the start page appear again; that must not start a
         // second download and install.
         phone.Run("wait 1");
-        Assert.Single(phone.Log, line => line.Contains("installer"));
-        Assert.Contains("TaxiDriver.apk (300000 bytes, application/vnd.android.package-archive)", phone.Log.Single());
+        var installer = Assert.Single(phone.Log, line => line.Contains("installer"));
+        Assert.Contains("TaxiDriver.apk (300000 bytes, application/vnd.android.package-archive)", installer);
         Assert.Equal("//car", phone.Route);
     }
 }

@@ -173,7 +173,9 @@ public partial class DriverLoginPage : ContentPage
     {
         _pulse?.Cancel();
         _pulse = null;
-        // The scale is reset because a cancelled loop may stop with the ring enlarged.
+        // The running step is cancelled and the scale reset, because a cancelled loop may stop
+        // with the ring enlarged.
+        PulseRing.CancelAnimations();
         PulseRing.Scale = 1.0;
     }
 

@@ -183,6 +183,9 @@ public partial class NfcScanPage : ContentPage
         // -14°), so these values must match the markup.
         _pulse?.Cancel();
         _pulse = null;
+        // Running moves and fades are cancelled too, or they would end away from the resting pose.
+        MovingCard.CancelAnimations(); MovingHand.CancelAnimations(); NfcSpot.CancelAnimations();
+        Wave1.CancelAnimations(); Wave2.CancelAnimations();
         MovingCard.TranslationX = 96; MovingCard.TranslationY = 52; MovingCard.Rotation = -14;
         MovingHand.TranslationX = 150; MovingHand.TranslationY = 96; MovingHand.Rotation = -14;
         NfcSpot.Opacity = 0.25;

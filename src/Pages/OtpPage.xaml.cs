@@ -32,10 +32,14 @@ public partial class OtpPage : ContentPage
         base.OnAppearing();
         PhoneHintLabel.Text = AppState.Current.PhoneHint ?? "";
         // _codeSent keeps a return to this page from requesting a second code. It is only cleared
-        // by a successful resend request.
+        // by a successful resend request. A countdown stopped on leaving goes on from where it was.
         if (!_codeSent)
         {
             await SendCodeAsync();
+        }
+        else if (_resendIn > 0)
+        {
+            StartResendCountdown(_resendIn);
         }
     }
 
@@ -188,7 +192,7 @@ public partial class OtpPage : ContentPage
         _timer?.Stop();
         _timer = null;
         // When stopped mid-countdown, as on leaving the page, the button keeps its disabled
-        // countdown text. It is refreshed only once the count reaches zero.
+        // countdown text until the countdown resumes. It is refreshed once the count reaches zero.
         if (_resendIn > 0)
         {
             return;

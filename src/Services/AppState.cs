@@ -72,6 +72,7 @@ public sealed class AppState
         CardHolderName = null;
         PhoneHint = null;
         ApplicationId = null;
+        OtpRequired = true;
         CarVerified = RfidVerified = PhoneVerified = false;
         UploadedDocuments.Clear();
     }

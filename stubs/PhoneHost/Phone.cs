@@ -38,7 +38,6 @@ public sealed class Phone : IDisposable
         Camera = Device.Install(home, Say);
         // The app's memory starts empty, as in a new process.
         AppState.Current.Reset();
-        AppState.Current.OtpRequired = true;
         TaxiDriverApp.Pages.DriverSession.Clear();
 
         (_context, _shell) = Ui.Invoke(() =>

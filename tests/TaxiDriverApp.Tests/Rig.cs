@@ -111,23 +111,26 @@ public static class Walk
         phone.At("//details");
     }
 
-    public static void ToOtp(Phone phone)
+    public static void ToOtp(Phone phone, string next = "//otp")
     {
         ToDetails(phone);
         phone.Do("type ChassisEntry JTD1234567");
         phone.Do("type SequenceEntry 7788");
         phone.Do("type PhoneEntry 0750 123 4567");
         phone.Do("tap SubmitButton");
-        phone.At("//otp");
+        phone.At(next);
     }
 
     /// <summary>A submitted registration, then the app restarted onto the status page.</summary>
-    public static Phone Submitted(Rig rig)
+    public static Phone Submitted(Rig rig, bool sms = true)
     {
         var phone = rig.Start();
-        ToOtp(phone);
-        phone.Do($"type CodeEntry {rig.Sms()}");
-        phone.At("//documents");
+        ToOtp(phone, sms ? "//otp" : "//documents");
+        if (sms)
+        {
+            phone.Do($"type CodeEntry {rig.Sms()}");
+            phone.At("//documents");
+        }
         // The photos go through the app's own ApiClient: this test does not look at the camera.
         foreach (var docType in DocumentTypes.All)
         {

@@ -29,8 +29,9 @@ public class StatusTests
     [Fact]
     public void RejectionShowsTheNoteAndStartingOverClearsTheRegistration()
     {
-        using var rig = new Rig();
-        Walk.Submitted(rig);
+        // The server asks for no SMS code; starting over forgets that answer, as a new start would.
+        using var rig = new Rig("--OtpRequired=false");
+        Walk.Submitted(rig, sms: false);
         rig.Post($"/office/registrations/{rig.RegistrationId}/reject", new { note = "وێنەی ناسنامە ڕوون نییە" });
         var phone = rig.Start();
         var screen = phone.WaitFor(Strings.StatusRejected);
@@ -39,6 +40,7 @@ public class StatusTests
         phone.WaitFor(Strings.StartOverConfirm);
         phone.Do("alert yes");
         phone.At("//car");
+        phone.WaitFor("1 / 5");
         Assert.DoesNotContain("registration_id", File.ReadAllText(Path.Combine(rig.Home, "secure-storage.json")));
     }
 

@@ -85,12 +85,7 @@ public class RegistrationTests
     {
         using var rig = new Rig(setting);
         var phone = rig.Start();
-        Walk.ToDetails(phone);
-        phone.Do("type ChassisEntry JTD1234567");
-        phone.Do("type SequenceEntry 7788");
-        phone.Do("type PhoneEntry 0750 123 4567");
-        phone.Do("tap SubmitButton");
-        phone.At(next);
+        Walk.ToOtp(phone, next);
         Assert.Equal("0750 *** 4567", (string?)rig.Get("/office/registrations")[0]!["phoneHint"]);
     }
 

@@ -115,7 +115,7 @@ public static class Strings
     public const string AlreadyRegistered = "ئەم ئۆتۆمبێلە پێشتر تۆمارکراوە. پەیوەندی بە نووسینگەوە بکە.";
     public const string RegistrationInProgress = "ئەم ئۆتۆمبێلە لە مۆبایلێکی تردا لە تۆمارکردندایە. پەیوەندی بە نووسینگەوە بکە.";
     public const string CardAlreadyUsed = "ئەم کارتە پێشتر بۆ ئۆتۆمبێلێکی تر تۆمارکراوە.";
-    public const string AlreadyRegistered2 = "پێشتر تۆمارکراوم";
+    public const string AlreadyRegisteredButton = "پێشتر تۆمارکراوم";
     public const string DriverLoginTitle = "چوونەژوورەوە بە کارت";
     public const string DriverLoginHint = "کارتەکەت بخە پشت مۆبایلەکە بۆ بینینی زانیارییەکانت";
     public const string CardNotRegistered = "ئەم کارتە وەک تاکسی تۆمارنەکراوە.";

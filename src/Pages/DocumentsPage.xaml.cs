@@ -119,9 +119,9 @@ public partial class DocumentsPage : ContentPage
                 return;
             }
 
-            // Photos scoring below 30 are rejected before upload and the row is marked blurry
-            // instead of failed.
-            if (prepared.Sharpness < 30d)
+            // Photos scoring below MinSharpness are rejected before upload and the row is marked
+            // blurry instead of failed.
+            if (prepared.Sharpness < PhotoPreparer.MinSharpness)
             {
                 row.SetBlurry();
                 ShowGeneralError("وێنەکە ڕوون نییە. کامێراکە پاکبکەرەوە و دووبارە وێنە بگرە.");

@@ -62,12 +62,12 @@ public partial class StartupPage : ContentPage
             return;
         }
 
-        var page = new UpdatePage(available.Value.Item1);
+        var page = new UpdatePage(available.Value.Version);
         await Navigation.PushModalAsync(page, false);
 
         // The progress callback can fire off the UI thread, so each report is marshalled to the
         // main thread before it touches the page.
-        var path = await _updates.DownloadAsync(available.Value.Item2, p =>
+        var path = await _updates.DownloadAsync(available.Value.ApkUrl, p =>
             MainThread.BeginInvokeOnMainThread(() => page.Report(p)));
 
         await Navigation.PopModalAsync(false);

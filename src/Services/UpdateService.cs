@@ -14,7 +14,7 @@ public sealed class UpdateService
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(AppConfig.HttpTimeoutSeconds) };
 
     /// <summary>The newer version and the APK's address, or null when there is none.</summary>
-    public async Task<(string, string)?> CheckAsync()
+    public async Task<(string Version, string ApkUrl)?> CheckAsync()
     {
         try
         {
